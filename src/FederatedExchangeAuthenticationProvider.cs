@@ -52,7 +52,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                 return;
             }
 
-            var tokenReq = new HttpRequestMessage(HttpMethod.Post, "https://login.microsoftonline.com/common/oauth2/v2.0/token");
+            var tokenReq = new HttpRequestMessage(HttpMethod.Post, FederatedExchangeMailClientProvider.LoginUrl + "/common/oauth2/v2.0/token");
             tokenReq.Content = new FormUrlEncodedContent(
                 new Dictionary<string, string>()
                 {

@@ -61,7 +61,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
         {
             _mailboxConfiguration = mailbox;
             FederatedExchangeAuthenticationProvider authProvider = new FederatedExchangeAuthenticationProvider(_mailboxConfiguration, clientId);
-            _client = new GraphServiceClient(authProvider);
+            _client = new GraphServiceClient(FederatedExchangeMailClientProvider.GraphUrl, authProvider);
             _smtpAdress = mailbox.SmtpAddress;
         }
 

@@ -13,6 +13,14 @@ namespace valmetra.Standard.MailServices.FederatedExchange
         /// </summary>
         public static readonly Guid MailClientId = Guid.Parse("c5b6a555-f654-4c7c-a858-a3a577e5f209");
         public static readonly string ApplicationClientId = "YOUR_APPLICATION_CLIENT_ID";
+        /// <summary>
+        /// Sign-in host that renews the tokens, read from FEDERATED_EXCHANGE_LOGIN_URL.
+        /// </summary>
+        public static string LoginUrl => Environment.GetEnvironmentVariable("FEDERATED_EXCHANGE_LOGIN_URL") ?? "https://login.microsoftonline.com";
+        /// <summary>
+        /// Graph's base URL, read from FEDERATED_EXCHANGE_GRAPH_URL.
+        /// </summary>
+        public static string GraphUrl => Environment.GetEnvironmentVariable("FEDERATED_EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0";
         public Guid Id => MailClientId;
         public bool SupportsCalendarBasic => true;
         public bool SupportsCalendarInvites => true;
