@@ -157,10 +157,7 @@ namespace GraphServer
                 if (message.Sender?.EmailAddress?.Address == null)
                     message.Sender = new Recipient { EmailAddress = new EmailAddress { Address = address } };
                 foreach (var recipient in recipients)
-                {
-                    var copy = Deliver(MailboxOf(recipient.EmailAddress.Address), message, false);
-                    copy.SingleValueExtendedProperties = null;
-                }
+                    Deliver(MailboxOf(recipient.EmailAddress.Address), message, false).SingleValueExtendedProperties = null;
                 if (sendMail.SaveToSentItems == true)
                     Deliver(MailboxOf(address), message, true, "sentitems");
                 return Results.StatusCode(202);
@@ -267,7 +264,12 @@ namespace GraphServer
             else
                 body.TextBody = message.Body?.Content ?? "";
             foreach (var attachment in message.Attachments ?? new MessageAttachmentsCollectionPage())
-                body.Attachments.Add(attachment.Name, attachment.ContentBytes, ContentType.Parse(attachment.ContentType ?? "application/octet-stream"));
+                body.Attachments.Add(new MimePart(ContentType.Parse(attachment.ContentType ?? "application/octet-stream"))
+                {
+                    FileName = attachment.Name,
+                    Content = new MimeContent(new MemoryStream(attachment.ContentBytes)),
+                    ContentTransferEncoding = ContentEncoding.Base64
+                });
             mime.Body = body.ToMessageBody();
             using var stream = new MemoryStream();
             mime.WriteTo(stream);

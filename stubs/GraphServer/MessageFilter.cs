@@ -53,26 +53,19 @@ namespace GraphServer
                 throw new FormatException("Expected '" + token + "' in $filter");
         }
 
-        private Func<Message, SingleValueLegacyExtendedProperty, bool> Or()
-        {
-            var left = And();
-            while (Accept("or"))
-            {
-                var first = left;
-                var second = And();
-                left = (message, property) => first(message, property) || second(message, property);
-            }
-            return left;
-        }
+        private Func<Message, SingleValueLegacyExtendedProperty, bool> Or() => Chain("or", And);
 
-        private Func<Message, SingleValueLegacyExtendedProperty, bool> And()
+        private Func<Message, SingleValueLegacyExtendedProperty, bool> And() => Chain("and", Unary);
+
+        private Func<Message, SingleValueLegacyExtendedProperty, bool> Chain(string keyword, Func<Func<Message, SingleValueLegacyExtendedProperty, bool>> operand)
         {
-            var left = Unary();
-            while (Accept("and"))
+            var left = operand();
+            while (Accept(keyword))
             {
                 var first = left;
-                var second = Unary();
-                left = (message, property) => first(message, property) && second(message, property);
+                var second = operand();
+                left = keyword == "or" ? (message, property) => first(message, property) || second(message, property)
+                    : (message, property) => first(message, property) && second(message, property);
             }
             return left;
         }

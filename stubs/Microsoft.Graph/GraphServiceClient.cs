@@ -131,25 +131,17 @@ namespace Microsoft.Graph
     public class BaseRequest(GraphServiceClient client, string url, IEnumerable<QueryOption> options = null)
     {
         protected GraphServiceClient Client { get; } = client;
-        private readonly List<QueryOption> _options = options?.ToList() ?? new List<QueryOption>();
-        private readonly List<QueryOption> _headers = new List<QueryOption>();
-
-        protected void SetOption(string name, string value)
-        {
-            _options.RemoveAll(option => option.Name == name);
-            _options.Add(new QueryOption(name, value));
-        }
-
-        protected void AddHeader(string name, string value) => _headers.Add(new QueryOption(name, value));
+        protected readonly List<QueryOption> Options = options?.ToList() ?? new List<QueryOption>();
+        protected readonly List<QueryOption> Headers = new List<QueryOption>();
 
         /// <summary>
         /// Query values go into the URL as given; a non-success answer throws ServiceException.
         /// </summary>
         protected async Task<HttpResponseMessage> SendAsync(HttpMethod method, object body = null, HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead, CancellationToken cancellationToken = default)
         {
-            string query = string.Join("&", _options.Select(option => option.Name + "=" + option.Value));
+            string query = string.Join("&", Options.Select(option => option.Name + "=" + option.Value));
             var request = new HttpRequestMessage(method, query.Length == 0 ? url : url + "?" + query);
-            foreach (var header in _headers)
+            foreach (var header in Headers)
                 request.Headers.Add(header.Name, header.Value);
             if (body != null)
                 request.Content = JsonContent.Create(body, body.GetType(), options: GraphJson.Options);
@@ -179,7 +171,7 @@ namespace Microsoft.Graph
     {
         public EntityRequest<T> Expand(string value)
         {
-            SetOption("$expand", value);
+            Options.Add(new QueryOption("$expand", value));
             return this;
         }
 
@@ -244,13 +236,13 @@ namespace Microsoft.Graph
 
         public IMailFolderMessagesCollectionRequest Header(string name, string value)
         {
-            AddHeader(name, value);
+            Headers.Add(new QueryOption(name, value));
             return this;
         }
 
         private IMailFolderMessagesCollectionRequest With(string name, string value)
         {
-            SetOption(name, value);
+            Options.Add(new QueryOption(name, value));
             return this;
         }
     }
