@@ -94,7 +94,7 @@ namespace GraphServer
             user.MapGet("/mailFolders", (string address, HttpRequest request) =>
             {
                 var mailbox = MailboxOf(address);
-                int skip = int.TryParse(request.Query["$skip"], out int value) ? value : 0;
+                int skip = Number(request, "$skip", 0);
                 var page = new Dictionary<string, object> { ["value"] = mailbox.Folders.Skip(skip).Take(FolderPageSize).Select(folder => View(mailbox, folder)) };
                 if (skip + FolderPageSize < mailbox.Folders.Count)
                     page["@odata.nextLink"] = $"{request.Scheme}://{request.Host}{request.Path}?$skip={skip + FolderPageSize}";
@@ -189,6 +189,8 @@ namespace GraphServer
 
         private static async Task<T> Read<T>(HttpRequest request) => await request.ReadFromJsonAsync<T>(GraphJson.Options);
 
+        private static int Number(HttpRequest request, string option, int fallback) => int.TryParse(request.Query[option], out int value) ? value : fallback;
+
         private static IResult Json(object value) => Results.Json(value, GraphJson.Options);
 
         private static IResult Error(int status, string code, string message) => Results.Json(new { error = new { code, message } }, statusCode: status);
@@ -241,9 +243,7 @@ namespace GraphServer
         {
             string filter = request.Query["$filter"];
             var matches = messages.Where(filter == null ? (message => true) : MessageFilter.Parse(filter)).OrderByDescending(message => message.ReceivedDateTime).ToList();
-            int skip = int.TryParse(request.Query["$skip"], out int skipValue) ? skipValue : 0;
-            int top = int.TryParse(request.Query["$top"], out int topValue) ? topValue : 10;
-            var page = new Dictionary<string, object> { ["value"] = matches.Skip(skip).Take(top).Select(message => View(message, request)) };
+            var page = new Dictionary<string, object> { ["value"] = matches.Skip(Number(request, "$skip", 0)).Take(Number(request, "$top", 10)).Select(message => View(message, request)) };
             if (request.Query["$count"] == "true")
                 page["@odata.count"] = matches.Count;
             return Json(page);
