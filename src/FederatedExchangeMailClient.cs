@@ -161,7 +161,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                     Title = message.Subject,
                     Body = message.Body.Content,
                     Date = (DateTime)message.ReceivedDateTime.Value.UtcDateTime,
-                    From = message.Sender.EmailAddress.Address,
+                    From = message.Sender?.EmailAddress.Address,
                     To = string.Join(";", message.ToRecipients.Select(to => to.EmailAddress.Address)),
                     Cc = string.Join(";", message.CcRecipients.Select(cc => cc.EmailAddress.Address)),
                     AssignStatus = assignStatus
@@ -463,7 +463,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                     Title = message.Subject,
                     Body = message.Body.Content,
                     Date = (DateTime)message.ReceivedDateTime.Value.UtcDateTime,
-                    From = message.Sender.EmailAddress.Address,
+                    From = message.Sender?.EmailAddress.Address,
                     To = string.Join(";", message.ToRecipients.Select(to => to.EmailAddress.Address)),
                     Cc = string.Join(";", message.CcRecipients.Select(cc => cc.EmailAddress.Address)),
                     AssignStatus = assignStatus

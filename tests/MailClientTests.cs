@@ -67,6 +67,13 @@ namespace valmetra.Standard.MailServices.FederatedExchange.Tests
             return (client, (await Inbox(client)).First().Id, config);
         }
 
+        private static HttpClient Graph(MailboxConfiguration config)
+        {
+            var http = new HttpClient { BaseAddress = new Uri($"{FederatedExchangeMailClientProvider.GraphUrl}/users/{config.SmtpAddress}/") };
+            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + Token(config).BearerToken);
+            return http;
+        }
+
         private static Mail MailTo(string address, string subject = "Hello") => new Mail { Subject = subject, Body = "Body", ToRecipient = { address } };
 
         private static Task<PaginationList<MailboxContent>> Inbox(IMailClient client, int page = 0, MailAssignStatus[] statuses = null, DateTime? from = null, DateTime? to = null) =>
@@ -137,6 +144,13 @@ namespace valmetra.Standard.MailServices.FederatedExchange.Tests
             Assert.Contains("Subject: Hello", await Eml(client, id));
             var content = await Load(client, id);
             Assert.Equal(("Hello", "Body", config.SmtpAddress, false), (content.Title, content.Body, content.To, content.IsRead));
+
+            // A draft has no sender yet.
+            using var http = Graph(config);
+            var draft = new { subject = "Draft", body = new { content = "" }, toRecipients = new object[0], ccRecipients = new object[0] };
+            var draftId = (await (await http.PostAsJsonAsync("messages", draft)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+            Assert.Null((await Load(client, draftId)).From);
+            Assert.Null((await client.LoadFolderContent("drafts", 9, 0, null, null, null)).Single().From);
         }
 
         [Fact]
@@ -200,10 +214,9 @@ namespace valmetra.Standard.MailServices.FederatedExchange.Tests
         public async Task LinkMail_IsReadOnlyAsAPair()
         {
             var (client, id, config) = await MailboxWithOneMail();
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + Token(config).BearerToken);
+            using var http = Graph(config);
             var tenantOnly = new { singleValueExtendedProperties = new[] { new { id = "String {20b5c09f-7cad-44c6-1111-222be1a08546} Name ValmetraMailMandant", value = "3" } } };
-            (await http.PatchAsJsonAsync($"{FederatedExchangeMailClientProvider.GraphUrl}/users/{config.SmtpAddress}/messages/{id}", tenantOnly)).EnsureSuccessStatusCode();
+            (await http.PatchAsJsonAsync("messages/" + id, tenantOnly)).EnsureSuccessStatusCode();
             Assert.Null((await Load(client, id)).ConvertedEMailTenant);
 
             await client.LinkMail("inbox", id, 3, 42);

@@ -146,6 +146,10 @@ namespace GraphServer
                 return message == null ? NotFound() : Results.Bytes(Mime(message), "message/rfc822");
             });
 
+            // Creates a draft in Drafts; it has no sender until one is given.
+            user.MapPost("/messages", async (string address, HttpRequest request) =>
+                Results.Json(Deliver(MailboxOf(address), await Read<Message>(request), true, "drafts"), GraphJson.Options, statusCode: 201));
+
             user.MapPost("/sendMail", async (string address, HttpRequest request) =>
             {
                 var sendMail = await Read<SendMailBody>(request);
@@ -255,7 +259,7 @@ namespace GraphServer
                 (recipients ?? Enumerable.Empty<Recipient>()).Select(recipient => MailboxAddress.Parse(recipient.EmailAddress.Address));
 
             var mime = new MimeMessage { Subject = message.Subject ?? "", Date = message.ReceivedDateTime ?? DateTimeOffset.UtcNow };
-            mime.From.AddRange(Addresses(new[] { message.Sender }));
+            mime.From.AddRange(Addresses(message.Sender == null ? null : new[] { message.Sender }));
             mime.To.AddRange(Addresses(message.ToRecipients));
             mime.Cc.AddRange(Addresses(message.CcRecipients));
             var body = new BodyBuilder();
