@@ -132,7 +132,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                         "id eq '" + _linkedMailCodeExtendedPropertySetIdentifierString + "')")
                     .GetAsync();
 
-                var assignedProp = message.SingleValueExtendedProperties?.FirstOrDefault(prop => prop.Id == "Integer {" + _assingedEmailExtendedPropertySetId.ToString() + "} Name ValmetraAssignEmailState");
+                var assignedProp = message.SingleValueExtendedProperties?.FirstOrDefault(prop => prop.Id == _assingedEmailExtendedPropertySetIdentifierString);
                 var linkedMailMandantProp = message.SingleValueExtendedProperties?.FirstOrDefault(prop => prop.Id == _linkedMailMandantExtendedPropertySetIdentifierString);
                 var linkedMailCodeProp = message.SingleValueExtendedProperties?.FirstOrDefault(prop => prop.Id == _linkedMailCodeExtendedPropertySetIdentifierString);
 
@@ -504,7 +504,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
             message.SingleValueExtendedProperties = new MessageSingleValueExtendedPropertiesCollectionPage();
             message.SingleValueExtendedProperties.Add(new SingleValueLegacyExtendedProperty
             {
-                Id = "Integer {" + _assingedEmailExtendedPropertySetId.ToString() + "} Name ValmetraAssignEmailState",
+                Id = _assingedEmailExtendedPropertySetIdentifierString,
                 Value = ((int)state).ToString()
             });
             await _client.Users[_smtpAdress].Messages[mailId].Request().UpdateAsync(message);
