@@ -160,7 +160,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                     IsRead = message.IsRead.GetValueOrDefault(),
                     Title = message.Subject,
                     Body = message.Body.Content,
-                    Date = (DateTime)message.ReceivedDateTime.Value.UtcDateTime,
+                    Date = message.ReceivedDateTime.Value.UtcDateTime,
                     From = message.Sender?.EmailAddress.Address,
                     To = string.Join(";", message.ToRecipients.Select(to => to.EmailAddress.Address)),
                     Cc = string.Join(";", message.CcRecipients.Select(cc => cc.EmailAddress.Address)),
@@ -204,13 +204,13 @@ namespace valmetra.Standard.MailServices.FederatedExchange
             // applies.
             switch (mail.Priority)
             {
-                case (Common.Mail.PriorityLevel.Low):
+                case Common.Mail.PriorityLevel.Low:
                     message.Importance = Importance.Low;
                     break;
-                case (Common.Mail.PriorityLevel.Normal):
+                case Common.Mail.PriorityLevel.Normal:
                     message.Importance = Importance.Normal;
                     break;
-                case (Common.Mail.PriorityLevel.High):
+                case Common.Mail.PriorityLevel.High:
                     message.Importance = Importance.High;
                     break;
             }
@@ -274,8 +274,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                 // address problems apart. The original exception is kept as the inner exception.
                 if (ex is ServiceException serviceEx && serviceEx.Error.Code.Equals("ErrorInvalidRecipients", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    AddressException addressEx = new AddressException("One of the recipients is malformed", ex);
-                    ex = addressEx;
+                    ex = new AddressException("One of the recipients is malformed", ex);
                 }
                 result.Exception = ex;
                 result.ErrorMessage = ex.Message;
@@ -462,7 +461,7 @@ namespace valmetra.Standard.MailServices.FederatedExchange
                     IsRead = message.IsRead.GetValueOrDefault(),
                     Title = message.Subject,
                     Body = message.Body.Content,
-                    Date = (DateTime)message.ReceivedDateTime.Value.UtcDateTime,
+                    Date = message.ReceivedDateTime.Value.UtcDateTime,
                     From = message.Sender?.EmailAddress.Address,
                     To = string.Join(";", message.ToRecipients.Select(to => to.EmailAddress.Address)),
                     Cc = string.Join(";", message.CcRecipients.Select(cc => cc.EmailAddress.Address)),
